@@ -1,0 +1,10 @@
+namespace arxServer;
+
+public class ClsWorkerEntry
+{
+    public string? workerId;
+    public DateTime startTime;
+    public DateTime stopTime;
+    public enumWStatus status;
+    public int count;
+}

@@ -1,0 +1,48 @@
+using log4net;
+using System.Diagnostics;
+using System.Runtime;
+using System.Text.Json;
+
+namespace arxServer;
+public class Program
+{
+    public static async Task Main(string[] args)
+    {
+
+        var processId = Process.GetCurrentProcess().Id;
+        if (args.Length == 0)
+            Global.auth.serverId = "xxAccount01";
+        else
+            Global.auth.serverId = args[0];
+        Global.Log = LogManager.GetLogger(Global.auth.serverId);
+
+        Global.auth.UUID = Guid.NewGuid().ToString();
+        Global.auth.processId = Process.GetCurrentProcess().Id;
+
+        Console.Title = Global.auth.serverId;
+        Global.Log.Info("===== " + Global.auth.serverId + " =====");
+        Global.Log.Info(Global.auth.UUID);
+        var serverTimeDiff = await ClsBinance.GetServerTimeDiff();
+
+
+        Global.auth.GoogleCredential();
+        Global.firestore.Initialize();
+        var data = DateTime.Now.ToString() + " " + serverTimeDiff.ToString("N1");
+        await Global.firestore.WriteLog(data);
+
+        await Global.channel.subscribeAll();
+
+        await Global.firestore.WriteLog("[ArxServer] is running");
+
+        while (true)
+        {
+
+            await Global.channel.WaitAll();
+
+        }
+    }
+    public static void ProgramExit(int code)
+    {
+        Environment.Exit(code);
+    }
+}

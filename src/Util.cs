@@ -1,0 +1,13 @@
+using log4net;
+using System.Net.NetworkInformation;
+
+namespace arxServer
+{
+    class Util
+    {
+        public static bool Confirm(string title)
+        {
+            return false;
+        }
+    }
+}

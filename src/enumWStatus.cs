@@ -1,0 +1,7 @@
+namespace arxServer;
+
+public enum enumWStatus
+{
+    Running = 0,
+    Stop = 1,
+}

@@ -1,5 +1,7 @@
 using Google.Api;
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
+using Google.Protobuf;
 using Grpc.Core;
 using log4net;
 using System.Text.Json;
@@ -9,6 +11,41 @@ namespace arxServer
 
     public partial class ClsChannel
     {
+        public SubscriberServiceApiClient subscriberApiClient = null!;
+        public PublisherServiceApiClient publisherApiClient = null!;
+        List<Task> listenTasks = new();
+
+        public async Task subscribeAll()
+        {
+            publisherApiClient = await new PublisherServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
+            subscriberApiClient = await new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
+            var topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicServer);
+            foreach (var topic in new[] { topicName, TopicName.FromProjectTopic(Global.projectId, Global.topicClient) })
+            {
+                try { await publisherApiClient.CreateTopicAsync(topic); }
+                catch (RpcException exp) when (exp.StatusCode == StatusCode.AlreadyExists) { }
+            }
+            foreach (var id in Global.subscriptionIds)
+            {
+                var subscriptionName = SubscriptionName.FromProjectSubscription(Global.projectId, id);
+                try { await subscriberApiClient.CreateSubscriptionAsync(subscriptionName, topicName, null, 60); }
+                catch (RpcException exp) when (exp.StatusCode == StatusCode.AlreadyExists) { }
+                listenTasks.Add(Task.Run(() => Listen(subscriptionName.ToString())));
+            }
+        }
+
+        public async Task WaitAll()
+        {
+            await Task.WhenAll(listenTasks);
+            await Task.Delay(1000);
+        }
+
+        public async Task Publish(string topic, string text)
+        {
+            var message = new PubsubMessage { Data = ByteString.CopyFromUtf8(text) };
+            await publisherApiClient.PublishAsync(TopicName.FromProjectTopic(Global.projectId, topic), new[] { message });
+        }
+
         public async Task Listen(string topic)
         {
             Thread.Sleep(10000);
@@ -25,7 +62,7 @@ namespace arxServer
                     {
                         Global.Log.Debug($"Message {message.AckId}: {message.Message}");
                         var json = message.Message.Data.ToStringUtf8();
-                        var response = await subscriberApiClient.AcknowledgeAsync(subscriptionName, new[] { message.AckId });
+                        await subscriberApiClient.AcknowledgeAsync(subscriptionName, new[] { message.AckId });
                         Global.Log.Debug($"Response 2 handled");
                     });
                     await Task.WhenAll(handleTasks);

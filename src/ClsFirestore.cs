@@ -42,7 +42,7 @@ namespace arxServer
             var year = t.ToString("yyyy");
             var month = t.ToString("MM");
             var day = t.ToString("dd");
-            var time = t.ToString("HHmmss");
+            var time = t.ToString("HHmmssfff");
 
             var dict = new Dictionary<string, object>
         {

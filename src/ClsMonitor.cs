@@ -10,6 +10,8 @@ namespace arxServer
         {
             while (true)
             {
+                Global.workerState.CheckPrepare();
+                await Global.workerState.DoCheckWorkers();
                 Thread.Sleep(1000);
             }
         }
@@ -106,6 +108,11 @@ namespace arxServer
             Global.Log.Info("ExecuteWorker: " + workerId);
             var thread = new Thread(ThreadWorker);
             thread.Start(workerId);
+        }
+
+        public void ThreadWorker(object? workerId)
+        {
+            Global.workerState.SetStart((string)workerId!);
         }
 
         public async Task TeleString(string info)

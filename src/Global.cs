@@ -1,3 +1,4 @@
+using Binance.Net;
 using log4net;
 using System.Collections.Generic;
 
@@ -13,6 +14,8 @@ public class Global
     public const string projectId = "your-project-id";
     public const string topicServer = "serverQ";
     public const string topicClient = "clientQ";
+    public const string sendTopic = topicClient;
+    public static readonly BinanceClient binance = new();
 
     public static readonly List<string> subscriptionIds = new List<string> {
         "monitorS",
@@ -25,6 +28,11 @@ public class Global
     public static bool systemReady = false;
     public static DateTime upTime;
     public static ILog Log = null!;
+
+    public static string Now()
+    {
+        return DateTime.Now.ToString(ClsServerStatus.timefmt);
+    }
    
     public static void AddInfo(string msg)
     {

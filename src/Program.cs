@@ -1,4 +1,5 @@
 using log4net;
+using log4net.Config;
 using System.Diagnostics;
 using System.Runtime;
 using System.Text.Json;
@@ -8,12 +9,15 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
-
+        XmlConfigurator.Configure(new FileInfo(Path.Combine(AppContext.BaseDirectory, "log4net.config")));
+        Global.upTime = DateTime.Now;
+        _ = Task.Run(Global.monitor.loopForever);
         var processId = Process.GetCurrentProcess().Id;
         if (args.Length == 0)
             Global.auth.serverId = "xxAccount01";
         else
             Global.auth.serverId = args[0];
+        Global.status.serverId = Global.auth.serverId;
         Global.Log = LogManager.GetLogger(Global.auth.serverId);
 
         Global.auth.UUID = Guid.NewGuid().ToString();
@@ -31,6 +35,7 @@ public class Program
         await Global.firestore.WriteLog(data);
 
         await Global.channel.subscribeAll();
+        Global.systemReady = true;
 
         await Global.firestore.WriteLog("[ArxServer] is running");
 

@@ -7,7 +7,9 @@ namespace arxServer
     {
         public static bool Confirm(string title)
         {
-            return false;
+            Console.WriteLine(title);
+            Console.Write("y/n ? ");
+            return Console.ReadLine() == "y";
         }
     }
 }

@@ -40,13 +40,12 @@ public class DocumentReference(FirestoreDb db, string path)
 
     public Task<DocumentSnapshot> GetSnapshotAsync() => Task.FromResult(Read());
 
-    public Task CreateAsync(object data)
+    public Task CreateAsync(object data) => Task.Run(() =>
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         using var stream = new FileStream(file, FileMode.CreateNew);
         JsonSerializer.Serialize(stream, data, data.GetType(), FirestoreDb.json);
-        return Task.CompletedTask;
-    }
+    });
 
     public Task SetAsync(object data, SetOptions options)
     {

@@ -9,6 +9,7 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
+
         XmlConfigurator.Configure(new FileInfo(Path.Combine(AppContext.BaseDirectory, "log4net.config")));
         Global.upTime = DateTime.Now;
         _ = Task.Run(Global.monitor.loopForever);

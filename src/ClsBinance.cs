@@ -7,7 +7,7 @@ namespace arxServer
         public static async Task<double> GetServerTimeDiff()
         {
             var response = await Global.binance.NetworkClient.ServerTimeAsync();
-            return DateTime.Now.Subtract(response.Data).TotalMilliseconds;
+            return DateTime.UtcNow.Subtract(response.Data).TotalMilliseconds;
         }
     }
 }

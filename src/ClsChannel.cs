@@ -52,9 +52,9 @@ namespace arxServer
             Global.Log.Debug("PubSub Listen");
             var subscriptionName = SubscriptionName.Parse(topic);
             Global.Log.Debug("Subscription = " + subscriptionName);
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     var pullResponse = await subscriberApiClient.PullAsync(subscriptionName, 10);
                     Global.Log.Debug("PullAsync2 = " + pullResponse.ReceivedMessages.Count);
@@ -70,10 +70,11 @@ namespace arxServer
                         Thread.Sleep(2000);
 
                 }
-            }
-            catch (Exception exp)
-            {
-                Global.Log.Error(exp);
+                catch (Exception exp)
+                {
+                    Global.Log.Error(exp);
+                    Thread.Sleep(2000);
+                }
             }
         }
     }

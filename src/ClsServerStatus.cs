@@ -3,14 +3,15 @@ using Google.Cloud.Firestore;
 
 namespace arxServer;
 
+[FirestoreData]
 public class ClsServerStatus
 {
-    public string? serverId;
-    public string? status;
-    public string? timestamp;
-    public string? queryTime;
-    public double timelag;
-    public Dictionary<string, ClsWorkerStatus>? workers;
+    [FirestoreProperty] public string? serverId { get; set; }
+    [FirestoreProperty] public string? status { get; set; }
+    [FirestoreProperty] public string? timestamp { get; set; }
+    [FirestoreProperty] public string? queryTime { get; set; }
+    [FirestoreProperty] public double timelag { get; set; }
+    [FirestoreProperty] public Dictionary<string, ClsWorkerStatus>? workers { get; set; }
     public async Task UpdateWorkerStatus()
     {
         var wstatus = new ClsWorkerStatus();

@@ -10,7 +10,8 @@ using Xunit;
 
 namespace arxServer.Tests;
 
-// One server for all tests: Main runs as the program starts it, on the Pub/Sub stand-in and a fresh data folder.
+// One server for all tests: Main runs as the program starts it, on the Pub/Sub stand-in and a fresh data folder,
+// in a time zone other than UTC.
 public class ServerFixture
 {
     public readonly string data = Path.Combine(Path.GetTempPath(), "arxServer-" + Guid.NewGuid());
@@ -19,6 +20,8 @@ public class ServerFixture
     public ServerFixture()
     {
         Environment.SetEnvironmentVariable("FIRESTORE_DATA", data);
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
         _ = Program.Main(new[] { "xxTest01" });
         ServerTests.Until(() => Global.systemReady).Wait();
         ((Hierarchy)LogManager.GetRepository(typeof(Program).Assembly)).Root.AddAppender(log);
@@ -70,6 +73,7 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
         await Until(() => Directory.Exists(day) && Directory.GetFiles(day).Length == 2);
         var entries = Directory.GetFiles(day).Order().Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement.GetProperty("data").GetString()).ToList();
         Assert.Matches(@" -?[\d,]+\.\d$", entries[0]);
+        Assert.InRange(double.Parse(entries[0].Split(' ').Last()), -1000, 1000);
         Assert.Equal("[ArxServer] is running", entries[1]);
 
         foreach (var id in Global.subscriptionIds)
@@ -83,9 +87,25 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
     [Fact]
     public async Task ListenPullsLogsAndAcknowledgesOnEachSubscription()
     {
+        var (messages, handled) = (Logged("Message "), Logged("Response 2 handled"));
         await Global.channel.Publish(Global.topicServer, "to the server");
-        await Until(() => Logged("Response 2 handled") >= Global.subscriptionIds.Count);
-        Assert.Equal(Global.subscriptionIds.Count, Logged("Message "));
+        await Until(() => Logged("Response 2 handled") >= handled + Global.subscriptionIds.Count);
+        Assert.Equal(messages + Global.subscriptionIds.Count, Logged("Message "));
+    }
+
+    [Fact]
+    public async Task ListenKeepsReadingAfterAPullError()
+    {
+        var id = "test" + Guid.NewGuid().ToString("N");
+        var name = SubscriptionName.FromProjectSubscription(Global.projectId, id);
+        var listening = Task.Run(() => Global.channel.Listen(name.ToString()));
+        await Until(() => Logged(id) >= 2);
+        await Global.channel.publisherApiClient.CreateTopicAsync(TopicName.FromProjectTopic(Global.projectId, id));
+        await Global.channel.subscriberApiClient.CreateSubscriptionAsync(name, TopicName.FromProjectTopic(Global.projectId, id), null, 60);
+        var handled = Logged("Response 2 handled");
+        await Global.channel.Publish(id, "after an error");
+        await Until(() => Logged("Response 2 handled") == handled + 1);
+        Assert.False(listening.IsCompleted);
     }
 
     [Fact]

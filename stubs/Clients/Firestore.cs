@@ -2,18 +2,32 @@
 // Each document is a JSON file under the data folder: the setting FIRESTORE_DATA, else "firestore" beside the program.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Google.Cloud.Firestore;
 
 public class FirestoreDb
 {
-    internal static readonly JsonSerializerOptions json = new() { IncludeFields = true };
+    internal static readonly JsonSerializerOptions json = new() { TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { Convertible } } };
     internal readonly string root;
 
     FirestoreDb(string root) => this.root = root;
 
     public static FirestoreDb Create(string projectId) =>
         new(Environment.GetEnvironmentVariable("FIRESTORE_DATA") ?? Path.Combine(AppContext.BaseDirectory, "firestore"));
+
+    // As Firestore converts values: no decimal, a class only with [FirestoreData], and only its [FirestoreProperty] properties.
+    static void Convertible(JsonTypeInfo info)
+    {
+        if (info.Type == typeof(decimal))
+            throw new ArgumentException("Unable to convert value of type System.Decimal");
+        if (info.Kind != JsonTypeInfoKind.Object)
+            return;
+        if (!info.Type.IsDefined(typeof(FirestoreDataAttribute), false))
+            throw new ArgumentException("Unable to create converter for type " + info.Type.FullName);
+        foreach (var property in info.Properties.Where(p => p.AttributeProvider?.IsDefined(typeof(FirestorePropertyAttribute), false) != true).ToList())
+            info.Properties.Remove(property);
+    }
 
     public CollectionReference Collection(string path) => new(this, path.Trim('/'));
     public DocumentReference Document(string path) => new(this, path.Trim('/'));
@@ -105,3 +119,9 @@ public class SetOptions
 {
     public static readonly SetOptions MergeAll = new();
 }
+
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class FirestoreDataAttribute : Attribute;
+
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class FirestorePropertyAttribute : Attribute;

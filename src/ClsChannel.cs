@@ -46,11 +46,11 @@ namespace arxServer
             await publisherApiClient.PublishAsync(TopicName.FromProjectTopic(Global.projectId, topic), new[] { message });
         }
 
-        public async Task Listen(string topic)
+        public async Task Listen(string subscription)
         {
             Thread.Sleep(10000);
             Global.Log.Debug("PubSub Listen");
-            var subscriptionName = SubscriptionName.Parse(topic);
+            var subscriptionName = SubscriptionName.Parse(subscription);
             Global.Log.Debug("Subscription = " + subscriptionName);
             while (true)
             {

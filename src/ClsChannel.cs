@@ -63,10 +63,10 @@ namespace arxServer
                         Global.Log.Debug($"Message {message.AckId}: {message.Message}");
                         var json = message.Message.Data.ToStringUtf8();
                         await subscriberApiClient.AcknowledgeAsync(subscriptionName, new[] { message.AckId });
-                        Global.Log.Debug($"Response 2 handled");
+                        Global.Log.Debug("Response 2 handled");
                     });
                     await Task.WhenAll(handleTasks);
-                    if (pullResponse.ReceivedMessages.Count() == 0)
+                    if (pullResponse.ReceivedMessages.Count == 0)
                         Thread.Sleep(2000);
 
                 }

@@ -27,8 +27,7 @@ namespace arxServer
             if (snap.Exists)
             {
                 var dict = snap.ToDictionary();
-                var serverId = Get<string>(dict, "serverId")!;
-                return serverId;
+                return Get<string>(dict, "serverId");
             }
             else
             {

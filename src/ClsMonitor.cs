@@ -28,7 +28,7 @@ namespace arxServer
         {
             var wmsg = new ClsMessage();
             wmsg.message = cmd;
-            wmsg.data = data!;
+            wmsg.data = data;
             var wstr = JsonSerializer.Serialize(wmsg);
             Global.Log.Info("Send > " + wstr);
         }
@@ -119,7 +119,7 @@ namespace arxServer
         {
             Global.Log.Info("TeleString [" + info + "]");
             var package = new ClsAccount();
-            package.serverId = Global.auth.serverId!;
+            package.serverId = Global.auth.serverId;
             package.action = "Teleport";
             package.message = info;
             var json = JsonSerializer.Serialize(package);

@@ -23,7 +23,7 @@ namespace arxServer
             var workerEntry = this.Find(x => x.workerId == wid);
             if (workerEntry == null)
                 AddWorker(wid);
-            else if (workerEntry!.status == enumWStatus.Running)
+            else if (workerEntry.status == enumWStatus.Running)
             {
 
                 workerEntry.status = enumWStatus.Stop;
@@ -66,8 +66,7 @@ namespace arxServer
             Global.Log.Info("DoCheckWorkers");
 
             var colRef = Global.firestore.db.Collection("status");
-            var query = colRef;
-            var qssnapshot = await query.GetSnapshotAsync();
+            var qssnapshot = await colRef.GetSnapshotAsync();
             var items = qssnapshot.Documents;
             foreach (DocumentSnapshot dsnapshot in items)
             {

@@ -13,7 +13,6 @@ public class Program
         XmlConfigurator.Configure(new FileInfo(Path.Combine(AppContext.BaseDirectory, "log4net.config")));
         Global.upTime = DateTime.Now;
         _ = Task.Run(Global.monitor.loopForever);
-        var processId = Process.GetCurrentProcess().Id;
         if (args.Length == 0)
             Global.auth.serverId = "xxAccount01";
         else
